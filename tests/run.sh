@@ -5,6 +5,7 @@ cd "$(dirname "$0")/.."
 [ -n "$DISPLAY" ] || exec xvfb-run -a -s "-screen 0 1024x768x24" bash "$0"
 dotnet build src/Setup.csproj -c Release -nologo -v q || exit 1
 SETUP=$PWD/src/bin/Release/net48/Setup.exe
+export PATH="$PWD/stubs:$PATH"  # taskkill.exe's stand-in
 ROOT=.local/share/Programs  # Mono's per-user Programs folder, below HOME
 DATA=.config/"Avenger Pro"  # Mono's ApplicationData folder of the app, below HOME
 
@@ -68,8 +69,17 @@ test_window() {
   [ "$(grep -c 'gui install complete' "$HOME/$ROOT/AvengerPro-install.log")" = 2 ] && [ "$(ls "$HOME/$DATA")" = ocean-license.json ]
 }
 
+test_running_app_closed() {
+  mono "$SETUP" /S
+  mono "$HOME/$ROOT/AvengerPro/Avenger Pro.exe" & pid=$!
+  win '^Avenger Pro$'
+  mono "$SETUP" /S
+  gone $pid && [ "$(grep -c 'silent install complete successfully' "$HOME/$ROOT/AvengerPro-install.log")" = 2 ]
+}
+
 pass=0 failed=0
-for t in test_silent test_target test_cleardata test_failure test_window; do
+for t in test_silent test_target test_cleardata test_failure test_window \
+    test_running_app_closed; do
   export HOME=$(mktemp -d)
   ( set -ex; $t ) > "$HOME/test.out" 2>&1
   if [ $? = 0 ]; then pass=$((pass + 1)); echo "ok   $t"
