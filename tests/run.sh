@@ -12,6 +12,8 @@ DATA=.config/"Avenger Pro"  # Mono's ApplicationData folder of the app, below HO
 # Waits up to 20 s for a window whose name matches the regex $1 and prints its id.
 win() { timeout 20 xdotool search --sync --limit 1 --name "$1"; }
 click() { local w; w=$(win "$1") && xdotool mousemove --window "$w" 5 5 click 1; }
+# How many lines of the install log match $1.
+logged() { grep -c "$1" "$HOME/$ROOT/AvengerPro-install.log"; }
 # Waits up to 20 s for process $1 to end.
 gone() { for i in $(seq 40); do kill -0 "$1" 2>/dev/null || return 0; sleep 0.5; done; return 1; }
 
@@ -28,7 +30,7 @@ test_silent() {
   echo changed > "$T/docs/readme.txt"
   mono "$SETUP" /S
   cmp "$T/docs/readme.txt" stubs/app/docs/readme.txt
-  [ "$(grep -c 'silent install complete successfully' "$HOME/$ROOT/AvengerPro-install.log")" = 2 ]
+  [ "$(logged 'silent install complete successfully')" = 2 ]
   [ -f "$HOME/$DATA/settings.json" ]
 }
 
@@ -51,7 +53,7 @@ test_cleardata() {
 test_failure() {
   touch "$HOME/file"
   rc=0; mono "$SETUP" /S "/DIR=$HOME/file/sub" || rc=$?
-  [ $rc = 1 ] && grep -q 'SILENT SETUP ERROR' "$HOME/$ROOT/AvengerPro-install.log"
+  [ $rc = 1 ] && [ "$(logged 'SILENT SETUP ERROR')" = 1 ]
   mono "$SETUP" "/DIR=$HOME/file/sub" & pid=$!
   click '^Install$'
   win '^FAILED: ' && click '^OK$' && gone $pid
@@ -66,7 +68,7 @@ test_window() {
   mono "$SETUP" /CLEARDATA & pid=$!
   click '^Install$' && click '^Yes$' && gone $pid
   win '^Avenger Pro$' && kill "$(pgrep -f 'Avenger Pro\.exe')"
-  [ "$(grep -c 'gui install complete' "$HOME/$ROOT/AvengerPro-install.log")" = 2 ] && [ "$(ls "$HOME/$DATA")" = ocean-license.json ]
+  [ "$(logged 'gui install complete')" = 2 ] && [ "$(ls "$HOME/$DATA")" = ocean-license.json ]
 }
 
 test_running_app_closed() {
@@ -74,7 +76,7 @@ test_running_app_closed() {
   mono "$HOME/$ROOT/AvengerPro/Avenger Pro.exe" & pid=$!
   win '^Avenger Pro$'
   mono "$SETUP" /S
-  gone $pid && [ "$(grep -c 'silent install complete successfully' "$HOME/$ROOT/AvengerPro-install.log")" = 2 ]
+  gone $pid && [ "$(logged 'silent install complete successfully')" = 2 ]
 }
 
 pass=0 failed=0
@@ -84,7 +86,7 @@ for t in test_silent test_target test_cleardata test_failure test_window \
   ( set -ex; $t ) > "$HOME/test.out" 2>&1
   if [ $? = 0 ]; then pass=$((pass + 1)); echo "ok   $t"
   else failed=$((failed + 1)); echo "FAIL $t"; cat "$HOME/test.out"; fi
-  pkill -f 'Setup\.exe|Avenger Pro\.exe'
+  pkill -f "$SETUP|Avenger Pro\.exe"
   rm -rf "$HOME"
 done
 echo "$pass passed, $failed failed"
