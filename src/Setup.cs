@@ -407,7 +407,7 @@ public class Setup : Form
             // the thread that owns it.
             Invoke(new Action(delegate {
                 {
-                    DialogResult choice = MessageBox.Show(this, note,
+                    DialogResult choice = MessageBox.Show(this, note + "\n\nStart Avenger Pro now?",
                         "Avenger Pro Setup", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
                     if (choice == DialogResult.Yes) {
                         // Launch the app directly, starting in its install folder.
@@ -503,10 +503,10 @@ public class Setup : Form
             {
                 var psi = new ProcessStartInfo("taskkill.exe", "/F /T /IM \"" + n + "\"");
                 psi.CreateNoWindow = true; psi.UseShellExecute = false;
-                var p = Process.Start(psi);
                 // Each taskkill is waited on for at most 3 s, so the four names cost at most about
                 // 12 s.
-                p.WaitForExit(3000);
+                using (var p = Process.Start(psi))
+                    p.WaitForExit(3000);
             }
             catch { }
         }
