@@ -158,15 +158,15 @@ public class Setup : Form
             ? Path.Combine(targetDir, "icon.ico") : exe;
 
         string desktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Avenger Pro.lnk");
-        string startMenuDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", "Avenger Pro.lnk");
+        string startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", "Avenger Pro.lnk");
 
         shortcutsOk = true;
         try
         {
             // The Start Menu Programs folder may not exist yet for this user.
-            Directory.CreateDirectory(Path.GetDirectoryName(startMenuDir));
+            Directory.CreateDirectory(Path.GetDirectoryName(startMenu));
             MakeShortcut(desktop, exe, targetDir, ico, "Avenger Pro");
-            MakeShortcut(startMenuDir, exe, targetDir, ico, "Avenger Pro");
+            MakeShortcut(startMenu, exe, targetDir, ico, "Avenger Pro");
             Log("shortcuts ok: " + desktop);
         }
         catch (Exception ex)
@@ -187,7 +187,7 @@ public class Setup : Form
                 "timeout /t 2 /nobreak >nul",
                 "rmdir /S /Q \"" + targetDir + "\"",
                 "del /Q \""+desktop+"\" 2>nul",
-                "del /Q \""+startMenuDir+"\" 2>nul",
+                "del /Q \""+startMenu+"\" 2>nul",
                 "reg delete \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\AvengerPro\" /f >nul 2>&1",
                 "(goto) 2>nul & del \"%~f0\""
             });
@@ -259,15 +259,15 @@ public class Setup : Form
     // entered.
     static void SafeCurrentDir()
     {
-        string local = "", roamAppData2 = "";
+        string local = "", roaming = "";
         try { local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData); } catch { }
-        try { roamAppData2 = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData); } catch { }
+        try { roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData); } catch { }
         string sysDrive = Environment.GetEnvironmentVariable("SystemDrive");
         if (string.IsNullOrEmpty(sysDrive)) sysDrive = "C:";
         string[] candidates = {
             System.IO.Path.GetTempPath(),
             string.IsNullOrEmpty(local) ? null : System.IO.Path.Combine(local, "AvengerProSetup"),
-            string.IsNullOrEmpty(roamAppData2) ? null : System.IO.Path.Combine(roamAppData2, "AvengerProSetup"),
+            string.IsNullOrEmpty(roaming) ? null : System.IO.Path.Combine(roaming, "AvengerProSetup"),
             System.IO.Path.Combine(sysDrive + "\\", "AvengerProSetup"),
             System.AppDomain.CurrentDomain.BaseDirectory
         };
@@ -302,10 +302,10 @@ public class Setup : Form
             if (Array.IndexOf(args, "/CLEARDATA") >= 0)
             {
                 try {
-                    string big = System.IO.Path.Combine(
+                    string userData = System.IO.Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Avenger Pro");
-                    if (System.IO.Directory.Exists(big)) {
-                        foreach (var entry in System.IO.Directory.GetFileSystemEntries(big)) {
+                    if (System.IO.Directory.Exists(userData)) {
+                        foreach (var entry in System.IO.Directory.GetFileSystemEntries(userData)) {
                             string nm = System.IO.Path.GetFileName(entry);
                             // Only top-level entries are checked, case-insensitively. A license
                             // file inside a subfolder is deleted with that folder.
@@ -364,10 +364,10 @@ public class Setup : Form
             if (Array.IndexOf(Environment.GetCommandLineArgs(), "/CLEARDATA") >= 0)
             {
                 try {
-                    string big2 = System.IO.Path.Combine(
+                    string userData = System.IO.Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Avenger Pro");
-                    if (System.IO.Directory.Exists(big2)) {
-                        foreach (var entry in System.IO.Directory.GetFileSystemEntries(big2)) {
+                    if (System.IO.Directory.Exists(userData)) {
+                        foreach (var entry in System.IO.Directory.GetFileSystemEntries(userData)) {
                             string nm = System.IO.Path.GetFileName(entry);
                             if (nm.Equals("toxic-license.json",  StringComparison.OrdinalIgnoreCase) ||
                                 nm.Equals("avenger-license.json", StringComparison.OrdinalIgnoreCase) ||
