@@ -265,18 +265,18 @@ public class Setup : Form
         string sysDrive = Environment.GetEnvironmentVariable("SystemDrive");
         if (string.IsNullOrEmpty(sysDrive)) sysDrive = "C:";
         string[] candidates = {
-            System.IO.Path.GetTempPath(),
-            string.IsNullOrEmpty(local) ? null : System.IO.Path.Combine(local, "AvengerProSetup"),
-            string.IsNullOrEmpty(roaming) ? null : System.IO.Path.Combine(roaming, "AvengerProSetup"),
-            System.IO.Path.Combine(sysDrive + "\\", "AvengerProSetup"),
-            System.AppDomain.CurrentDomain.BaseDirectory
+            Path.GetTempPath(),
+            string.IsNullOrEmpty(local) ? null : Path.Combine(local, "AvengerProSetup"),
+            string.IsNullOrEmpty(roaming) ? null : Path.Combine(roaming, "AvengerProSetup"),
+            Path.Combine(sysDrive + "\\", "AvengerProSetup"),
+            AppDomain.CurrentDomain.BaseDirectory
         };
         foreach (var c in candidates)
         {
             if (string.IsNullOrEmpty(c)) continue;
             try
             {
-                System.IO.Directory.CreateDirectory(c);
+                Directory.CreateDirectory(c);
                 // Setting the directory throws when it cannot be entered, which moves on to the
                 // next candidate. If every candidate fails, the working directory stays as it was.
                 Environment.CurrentDirectory = c;
@@ -302,11 +302,11 @@ public class Setup : Form
             if (Array.IndexOf(args, "/CLEARDATA") >= 0)
             {
                 try {
-                    string userData = System.IO.Path.Combine(
+                    string userData = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Avenger Pro");
-                    if (System.IO.Directory.Exists(userData)) {
-                        foreach (var entry in System.IO.Directory.GetFileSystemEntries(userData)) {
-                            string nm = System.IO.Path.GetFileName(entry);
+                    if (Directory.Exists(userData)) {
+                        foreach (var entry in Directory.GetFileSystemEntries(userData)) {
+                            string nm = Path.GetFileName(entry);
                             // Only top-level entries are checked, case-insensitively. A license
                             // file inside a subfolder is deleted with that folder.
                             if (nm.Equals("toxic-license.json",  StringComparison.OrdinalIgnoreCase) ||
@@ -314,7 +314,7 @@ public class Setup : Form
                                 nm.Equals("ocean-license.json",    StringComparison.OrdinalIgnoreCase)) continue;
                             // Each entry is deleted on its own, so one locked file does not stop
                             // the rest of the wipe.
-                            try { if (System.IO.Directory.Exists(entry)) System.IO.Directory.Delete(entry, true); else System.IO.File.Delete(entry); } catch { }
+                            try { if (Directory.Exists(entry)) Directory.Delete(entry, true); else File.Delete(entry); } catch { }
                         }
                     }
                     Log("CLEARDATA: userData wiped (license kept)");
@@ -364,15 +364,15 @@ public class Setup : Form
             if (Array.IndexOf(Environment.GetCommandLineArgs(), "/CLEARDATA") >= 0)
             {
                 try {
-                    string userData = System.IO.Path.Combine(
+                    string userData = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Avenger Pro");
-                    if (System.IO.Directory.Exists(userData)) {
-                        foreach (var entry in System.IO.Directory.GetFileSystemEntries(userData)) {
-                            string nm = System.IO.Path.GetFileName(entry);
+                    if (Directory.Exists(userData)) {
+                        foreach (var entry in Directory.GetFileSystemEntries(userData)) {
+                            string nm = Path.GetFileName(entry);
                             if (nm.Equals("toxic-license.json",  StringComparison.OrdinalIgnoreCase) ||
                                 nm.Equals("avenger-license.json", StringComparison.OrdinalIgnoreCase) ||
                                 nm.Equals("ocean-license.json",    StringComparison.OrdinalIgnoreCase)) continue;
-                            try { if (System.IO.Directory.Exists(entry)) System.IO.Directory.Delete(entry, true); else System.IO.File.Delete(entry); } catch { }
+                            try { if (Directory.Exists(entry)) Directory.Delete(entry, true); else File.Delete(entry); } catch { }
                         }
                     }
                 } catch { }
@@ -399,7 +399,7 @@ public class Setup : Form
 
             Log("gui install complete");
             SetText("Done.");
-            string exe = System.IO.Path.Combine(target, "Avenger Pro.exe");
+            string exe = Path.Combine(target, "Avenger Pro.exe");
             string note = shortcutsFailed
                 ? "Avenger Pro installed, but a shortcut could not be created. Start it from:\n" + exe
                 : "Avenger Pro installed successfully.";
@@ -459,12 +459,12 @@ public class Setup : Form
             {
                 raw = raw.TrimEnd('\\', '/');
                 // A value already ending in the app folder is used as-is.
-                if (string.Equals(System.IO.Path.GetFileName(raw), FolderName, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(Path.GetFileName(raw), FolderName, StringComparison.OrdinalIgnoreCase))
                     return raw;
-                return System.IO.Path.Combine(raw, FolderName);
+                return Path.Combine(raw, FolderName);
             }
         }
-        return System.IO.Path.Combine(appPrograms, FolderName);
+        return Path.Combine(appPrograms, FolderName);
     }
 
     // Creates a real .lnk shortcut via WScript.Shell COM (late-bound, so no
