@@ -406,17 +406,15 @@ public class Setup : Form
             // Invoke waits for the UI thread, so the dialog is owned by the form and Close runs on
             // the thread that owns it.
             Invoke(new Action(delegate {
-                {
-                    DialogResult choice = MessageBox.Show(this, note + "\n\nStart Avenger Pro now?",
-                        "Avenger Pro Setup", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
-                    if (choice == DialogResult.Yes) {
-                        // Launch the app directly, starting in its install folder.
-                        Process.Start(new ProcessStartInfo(exe)
-                        {
-                            WorkingDirectory = target,
-                            UseShellExecute = true
-                        });
-                    }
+                DialogResult choice = MessageBox.Show(this, note + "\n\nStart Avenger Pro now?",
+                    "Avenger Pro Setup", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
+                if (choice == DialogResult.Yes) {
+                    // Launch the app directly, starting in its install folder.
+                    Process.Start(new ProcessStartInfo(exe)
+                    {
+                        WorkingDirectory = target,
+                        UseShellExecute = true
+                    });
                 }
                 // Runs whichever button was chosen.
                 Close();
@@ -427,11 +425,9 @@ public class Setup : Form
             Log("SETUP ERROR: " + ex.ToString());
             SetText("FAILED: " + ex.Message);
             Invoke(new Action(delegate {
-                {
-                    MessageBox.Show(this, "Installation failed:\r\n" + ex.Message,
-                        "Avenger Pro Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    Close();
-                }
+                MessageBox.Show(this, "Installation failed:\r\n" + ex.Message,
+                    "Avenger Pro Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Close();
             }));
         }
     }
